@@ -44,8 +44,12 @@ internal class Player : Form
 
     private void OpenInstaller()
     {
-        Process.Start(new ProcessStartInfo(Home + "windows/SoulStar-Music-Setup.exe") { UseShellExecute = true });
+        Open(Home + "windows/SoulStar-Music-Setup.exe");
     }
+
+    // Mono's shell execute can't open a URL by itself, so off Windows it hands the URL to xdg-open.
+    private static void Open(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
 
     [STAThread]
     private static void Main()
@@ -98,7 +102,7 @@ internal class Player : Form
                     {
                         args.Handled = true;
                         if (uri.Host == new Uri(Home).Host) core.Navigate(uri.AbsoluteUri);
-                        else Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                        else Open(uri.AbsoluteUri);
                     }
                 };
                 core.Navigate(Cover);
