@@ -1,14 +1,13 @@
 #!/usr/bin/env bash
-# Runs a command with the stand-ins: stubs/site/ (the player's web site, https://player-site.example/) served over
-# HTTPS on 127.0.0.1:443 from a copy in $SITE, with a certificate made at the first start that Mono and chromium trust, beside the
-# setup's build, and stubs/msi (Windows Installer) on PATH. Needs root for the hosts entry and port 443.
+# Runs a command with stubs/msi on PATH and stubs/site (https://player-site.example/), with the setup's build, served
+# from a copy in $SITE on 127.0.0.1:443 with a certificate that Mono and chromium trust. Needs root.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
 export SITE=$(mktemp -d) PATH="$stubs/msi:$PATH"
 cp -r "$stubs/site/." "$SITE"
 cp "$stubs"/../002_setup/src/setup/bin/*/net48/SoulStar-Music-Setup.exe "$SITE/windows/" 2>/dev/null || true
 grep -q ' player-site.example$' /etc/hosts || echo '127.0.0.1 player-site.example' >> /etc/hosts
-mkdir -p ~/.config; cert=~/.config/player-site.example
+cert=~/.player-site.example
 [ -f "$cert.pem" ] || { openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=player-site.example \
   -addext subjectAltName=DNS:player-site.example -keyout "$cert.key" -out "$cert.pem" 2>/dev/null && cert-sync --quiet --user "$cert.pem"; }
 spki=$(openssl x509 -in "$cert.pem" -pubkey -noout | openssl pkey -pubin -outform der | openssl dgst -sha256 -binary | base64)

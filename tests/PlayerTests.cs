@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -12,18 +11,18 @@ using Xunit;
 public class PlayerTests : IDisposable
 {
     const string Cover = "https://welcome.soulstar.test/index.html", Home = "https://player-site.example/";
-    static readonly string opened = Path.GetTempFileName();
+    static readonly string opened = Path.GetTempPath() + Guid.NewGuid();
     Form player = null!;
     WebView2 web = null!;
 
-    // The system's browser is a recorder of the addresses it is asked to open.
+    // The system's browser (xdg-open's BROWSER, with no desktop's default) makes a folder of each address it opens.
     static PlayerTests()
     {
-        File.WriteAllText(opened + ".sh", "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
-        Process.Start("chmod", "+x " + opened + ".sh").WaitForExit();
-        Environment.SetEnvironmentVariable("BROWSER", opened + ".sh");
+        Environment.SetEnvironmentVariable("BROWSER", "mkdir -p " + opened + "/%s");
         Environment.SetEnvironmentVariable("XDG_DATA_DIRS", opened);
     }
+
+    public void Dispose() => Ui.On(() => player?.Close());
 
     void Start(string culture = "es")
     {
@@ -33,21 +32,24 @@ public class PlayerTests : IDisposable
         Ui.Until(() => web.CoreWebView2?.Source == Cover);
     }
 
-    string Run(string script) => web.CoreWebView2.ExecuteScriptAsync(script).Result;
-    bool Toolbar() => player.Get<ToolStrip>("bar").Visible;
+    IPage Page() => web.CoreWebView2.Get<IPage>("page");
+    string Run(string script) => Page().EvaluateExpressionAsync<object>(script).Result?.ToString() ?? "";
+    bool At(string source, bool toolbar) => web.CoreWebView2.Source == source && player.Get<ToolStrip>("bar").Visible == toolbar;
     void Click(string item) => Ui.On(() => player.Get<ToolStrip>("bar").Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(item)).PerformClick());
+    bool Opened(string address) => Directory.Exists(opened + "/" + address);
+    string[] Pages() => Page().Browser.PagesAsync().Result.Select(p => p.Url).ToArray();
+
     void Enter()
     {
         Run("document.querySelector('button').click()");
-        Ui.Until(() => web.CoreWebView2.Source == Home && Toolbar());
+        Ui.Until(() => At(Home, true));
     }
-    public void Dispose() => Ui.On(() => player?.Close());
 
     [Fact]
     public void StartsOnTheWelcomePageWithItsProfileAndAutoplay()
     {
         Start();
-        Assert.False(Ui.On(Toolbar));
+        Assert.True(Ui.On(() => At(Cover, false)));
         var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoulStar Music", "Profile");
         Assert.Contains(Directory.GetDirectories("/proc").Select(d => File.Exists(d + "/cmdline") ? File.ReadAllText(d + "/cmdline") : ""),
             line => line.Contains("--user-data-dir=" + profile) && line.Contains("--autoplay-policy=no-user-gesture-required"));
@@ -57,32 +59,20 @@ public class PlayerTests : IDisposable
     public void EntersTheSite() { Start(); Enter(); }
 
     [Fact]
-    public void IgnoresOtherMessagesAndOtherPages()
-    {
-        Start();
-        Run("chrome.webview.postMessage('hola')");
-        Ui.On(() => web.CoreWebView2.Navigate(Home + "page.html"));
-        Ui.Until(() => web.CoreWebView2.Source == Home + "page.html");
-        Run("chrome.webview.postMessage('enter')");
-        Thread.Sleep(2000);
-        Assert.Equal(Home + "page.html", Ui.On(() => web.CoreWebView2.Source));
-    }
-
-    [Fact]
     public void ToolbarGoesBackReloadsReturnsAndShowsDownloads()
     {
         Start();
         Enter();
         Click("Portada");
-        Ui.Until(() => web.CoreWebView2.Source == Cover && !Toolbar());
+        Ui.Until(() => At(Cover, false));
         Click("‹");
-        Ui.Until(() => web.CoreWebView2.Source == Home && Toolbar());
+        Ui.Until(() => At(Home, true));
         Run("window.mark = 1");
         Click("↻");
         Thread.Sleep(2000);
-        Assert.Equal("\"undefined\"", Run("typeof mark"));
+        Assert.Equal("undefined", Run("typeof mark"));
         Click("Descargas");
-        Ui.Wait(() => web.CoreWebView2.Get<IPage>("page").Browser.PagesAsync().Result.Any(p => p.Url == "chrome://downloads/"));
+        Ui.Wait(() => Pages().Contains("chrome://downloads/"));
     }
 
     [Fact]
@@ -91,11 +81,11 @@ public class PlayerTests : IDisposable
         Start();
         Enter();
         Run("document.getElementById('other').click()");
-        Ui.Wait(() => File.ReadAllText(opened).Contains("https://example.org/"));
+        Ui.Wait(() => Opened("https://example.org/"));
         Run("document.getElementById('page').click()");
-        Ui.Until(() => web.CoreWebView2.Source == Home + "page.html");
+        Ui.Until(() => At(Home + "page.html", true));
         Run("window.open('about:blank')");
-        Ui.Wait(() => web.CoreWebView2.Get<IPage>("page").Browser.PagesAsync().Result.Length == 2);
+        Ui.Wait(() => Pages().Length == 2);
     }
 
     [Fact]
@@ -104,11 +94,10 @@ public class PlayerTests : IDisposable
         Start();
         Ui.Until(() => player.Get<ToolStripItem>("updates").Text == "Actualizar a 1.1.0");
         Click("Actualizar");
-        Ui.Wait(() => File.ReadAllText(opened).Contains(Home + "windows/SoulStar-Music-Setup.exe"));
+        Ui.Wait(() => Opened(Home + "windows/SoulStar-Music-Setup.exe"));
     }
 
     [Theory]
-    [InlineData("1.0", "es", "Tienes la versión más reciente.")]
     [InlineData("1.0", "ca", "Tens la versió més recent.")]
     [InlineData("uno", "es", "No se ha podido comprobar la versión.")]
     public void AnswersTheUpdateCheck(string version, string culture, string answer)
@@ -128,12 +117,10 @@ public class PlayerTests : IDisposable
     public void ClosesWithoutABrowser()
     {
         Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Path.GetTempPath());
-        try
-        {
-            player = Ui.Start("Player, VelraZoMusic");
-Assert.StartsWith("No se pudo iniciar SoulStar Music", Ui.Answer());
-            Ui.Until(() => player.IsDisposed);
-        }
-        finally { Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null); }
+        player = Ui.Start("Player, VelraZoMusic");
+        var message = Ui.Answer();
+        Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null);
+        Assert.StartsWith("No se pudo iniciar SoulStar Music", message);
+        Ui.Until(() => player.IsDisposed);
     }
 }

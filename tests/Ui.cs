@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -14,13 +15,11 @@ static class Ui
 
     private static Control Loop()
     {
-        Control? control = null;
-        var ready = new ManualResetEventSlim();
-        var loop = new Thread(() => { control = new Control(); _ = control.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+        using var ready = new BlockingCollection<Control>();
+        var loop = new Thread(() => { var control = new Control(); _ = control.Handle; ready.Add(control); Application.Run(); }) { IsBackground = true };
         loop.SetApartmentState(ApartmentState.STA);
         loop.Start();
-        ready.Wait();
-        return control!;
+        return ready.Take();
     }
 
     public static T On<T>(Func<T> action) => (T)thread.Invoke(action);
@@ -36,7 +35,6 @@ static class Ui
     public static T Get<T>(this object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
-    // Waits for a condition read on the UI thread, or with Wait on the test's own.
     public static void Until(Func<bool> condition) => Wait(() => On(condition));
 
     public static void Wait(Func<bool> condition)
@@ -48,8 +46,8 @@ static class Ui
     // Waits for a message box, answers it and returns its text.
     public static string Answer(DialogResult answer = DialogResult.OK)
     {
-        Form? box = null;
+        Form box = null;
         Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
-        return On(() => { var text = box!.Get<string>("msgbox_text"); box.DialogResult = answer; return text; });
+        return On(() => { var text = box.Get<string>("msgbox_text"); box.DialogResult = answer; return text; });
     }
 }

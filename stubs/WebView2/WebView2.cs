@@ -1,11 +1,8 @@
-// Stand-in for Microsoft.Web.WebView2 off Windows, where its runtime can't run: the members that Player.cs calls,
-// handing the browser's work on to Debian's chromium through PuppeteerSharp.
+// Stand-in for Microsoft.Web.WebView2 off Windows: the members Player.cs calls, on Debian's chromium via PuppeteerSharp.
 using Microsoft.Web.WebView2.Core;
 using PuppeteerSharp;
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -23,7 +20,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal IBrowser browser = null!;
 
-        // Like the real runtime, this reads WEBVIEW2_BROWSER_EXECUTABLE_FOLDER and WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS.
         public static async Task<CoreWebView2Environment> CreateAsync(string userDataFolder, CoreWebView2EnvironmentOptions options) => new()
         {
             browser = await Task.Run(() => Puppeteer.LaunchAsync(new LaunchOptions
@@ -37,16 +33,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        private readonly string message;
-        internal CoreWebView2WebMessageReceivedEventArgs(string source, string message) { Source = source; this.message = message; }
-        public string Source { get; }
+        internal string message = "";
+        public string Source { get; internal set; } = "";
         public string TryGetWebMessageAsString() => message;
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
-        public string Uri { get; }
+        public string Uri { get; internal set; } = "";
         public bool Handled { get; set; }
     }
 
@@ -54,7 +48,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal readonly IPage page;
         private readonly Control owner;
-        private readonly Dictionary<string, string> folders = new(StringComparer.OrdinalIgnoreCase);
+        private string? host, folder;
 
         internal CoreWebView2(Control owner, IPage page)
         {
@@ -63,8 +57,8 @@ namespace Microsoft.Web.WebView2.Core
             page.Request += (_, e) =>
             {
                 var uri = new Uri(e.Request.Url);
-                if (!folders.TryGetValue(uri.Host, out var folder)) { e.Request.ContinueAsync(); return; }
-                var file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
+                if (uri.Host != host) { e.Request.ContinueAsync(); return; }
+                var file = folder + uri.AbsolutePath;
                 e.Request.RespondAsync(File.Exists(file)
                     ? new ResponseData { BodyData = File.ReadAllBytes(file), ContentType = file.EndsWith(".html") ? "text/html" : null }
                     : new ResponseData { Status = System.Net.HttpStatusCode.NotFound });
@@ -80,23 +74,21 @@ namespace Microsoft.Web.WebView2.Core
             await page.SetRequestInterceptionAsync(true);
             await page.ExposeFunctionAsync<string, bool>("webviewPostMessage", message =>
             {
-                var source = page.Url;
-                owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(source, message))));
-                return true;
+                var args = new CoreWebView2WebMessageReceivedEventArgs { Source = page.Url, message = message };
+                return owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, args))) != null;
             });
             await page.ExposeFunctionAsync<string, bool>("webviewNewWindow", uri =>
             {
-                var args = new CoreWebView2NewWindowRequestedEventArgs(uri);
+                var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri };
                 owner.Invoke(new Action(() => NewWindowRequested?.Invoke(this, args)));
                 return args.Handled;
             });
-            // Pages post messages through chrome.webview, and ask for new windows through NewWindowRequested first.
-            await page.EvaluateExpressionOnNewDocumentAsync(@"window.chrome = window.chrome || {};
-                chrome.webview = { postMessage: m => webviewPostMessage(String(m)) };
+            // New windows, from window.open or links, are asked for through NewWindowRequested first.
+            await page.EvaluateExpressionOnNewDocumentAsync(@"(window.chrome ||= {}).webview = { postMessage: m => webviewPostMessage(String(m)) };
                 const open = window.open;
                 window.open = (url, ...rest) => { webviewNewWindow(new URL(url, location.href).href).then(handled => handled || open(url, ...rest)); };
                 addEventListener('click', e => {
-                    const link = e.target.closest && e.target.closest('a[target=_blank]');
+                    const link = e.target.closest?.('a[target=_blank]');
                     if (link) { e.preventDefault(); window.open(link.href); }
                 }, true);");
         }
@@ -108,12 +100,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri) => page.GoToAsync(uri);
 
-        public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) => folders[hostName] = folderPath;
+        public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) => (host, folder) = (hostName, folderPath);
 
         public void OpenDefaultDownloadDialog() => page.Browser.NewPageAsync().ContinueWith(t => t.Result.GoToAsync("chrome://downloads/"));
-
-        public async Task<string> ExecuteScriptAsync(string javaScript) =>
-            await page.EvaluateExpressionAsync<string>("JSON.stringify(eval(" + JsonSerializer.Serialize(javaScript) + "))") ?? "null";
     }
 }
 
@@ -139,13 +128,9 @@ namespace Microsoft.Web.WebView2.WinForms
         // Keeps chromium's window over the control's area on screen.
         private async void Place()
         {
-            var bounds = Parent.RectangleToScreen(Bounds);
-            var window = await CoreWebView2.page.Client.SendAsync("Browser.getWindowForTarget");
-            await CoreWebView2.page.Client.SendAsync("Browser.setWindowBounds", new
-            {
-                windowId = window!.Value.GetProperty("windowId").GetInt32(),
-                bounds = new { left = bounds.X, top = bounds.Y, width = bounds.Width, height = bounds.Height },
-            });
+            var (bounds, client) = (Parent.RectangleToScreen(Bounds), CoreWebView2.page.Client);
+            var window = (await client.SendAsync("Browser.getWindowForTarget"))!.Value.GetProperty("windowId").GetInt32();
+            await client.SendAsync("Browser.setWindowBounds", new { windowId = window, bounds = new { left = bounds.X, top = bounds.Y, width = bounds.Width, height = bounds.Height } });
         }
 
         protected override void Dispose(bool disposing)

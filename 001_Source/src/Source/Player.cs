@@ -47,7 +47,7 @@ internal class Player : Form
         Open(Home + "windows/SoulStar-Music-Setup.exe");
     }
 
-    // Mono's shell execute can't open a URL by itself, so off Windows it hands the URL to xdg-open.
+    // Mono can't shell-execute a URL: off Windows, xdg-open opens it.
     private static void Open(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
         ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
 

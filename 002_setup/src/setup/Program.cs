@@ -78,7 +78,7 @@ class Setup : Form
         var label = new Label { Text = "Carpeta de instalación", Bounds = new Rectangle(378, 113, 390, 25) };
         Controls.Add(label);
         folder.SetBounds(378, 144, 295, 30);
-        folder.Text = Registry.GetValue(@"HKEY_CURRENT_USER\Software\VelraZo Music\Desktop", "InstallDir", null) as string ??
+        folder.Text = InstallDir() ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "VelraZo Music");
         Controls.Add(folder);
         browse.SetBounds(680, 141, 96, 33); browse.Text = "Examinar…";
@@ -105,6 +105,11 @@ class Setup : Form
         AcceptButton = install;
         FormClosing += (s, e) => { if (working) e.Cancel = true; };
     }
+    // A key left open keeps its values on Mono, which would miss what msiexec writes.
+    static string InstallDir()
+    {
+        using (var key = Registry.CurrentUser.OpenSubKey(@"Software\VelraZo Music\Desktop")) return key?.GetValue("InstallDir") as string;
+    }
     static int RunMsi(string arguments)
     {
         var info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), arguments + " /qn /norestart")
@@ -122,7 +127,7 @@ class Setup : Form
                 throw new IOException("Selecciona una ruta completa.");
             target = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
             if (target.Length <= 2) throw new IOException("Selecciona una carpeta dentro de la unidad.");
-            string previous = Registry.GetValue(@"HKEY_CURRENT_USER\Software\VelraZo Music\Desktop", "InstallDir", "") as string;
+            string previous = InstallDir();
             bool installed = MsiQueryProductState(SetupProduct.Id) == InstallStateDefault,
                 move = installed && !string.IsNullOrEmpty(previous) &&
                     !string.Equals(target, previous.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
@@ -153,7 +158,7 @@ class Setup : Form
             });
             if (result != 0 && result != 3010) throw new IOException("Windows no pudo completar la instalación (" + result +
                 "). Comprueba los permisos de la carpeta y cierra VelraZo Music si está abierta.");
-            string actual = Registry.GetValue(@"HKEY_CURRENT_USER\Software\VelraZo Music\Desktop", "InstallDir", "") as string;
+            string actual = InstallDir();
             if (!string.Equals(target, (actual ?? "").TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
                 !File.Exists(Path.Combine(target, "VelraZoMusic.exe")))
                 throw new IOException("Windows conserva la instalación en " + actual + ". Para mover esta misma versión, desinstálala y vuelve a instalarla.");
