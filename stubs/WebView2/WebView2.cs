@@ -126,10 +126,11 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // Keeps chromium's window over the control's area on screen.
+        private int? window;
         private async void Place()
         {
             var (bounds, client) = (Parent.RectangleToScreen(Bounds), CoreWebView2.page.Client);
-            var window = (await client.SendAsync("Browser.getWindowForTarget"))!.Value.GetProperty("windowId").GetInt32();
+            window ??= (await client.SendAsync("Browser.getWindowForTarget"))!.Value.GetProperty("windowId").GetInt32();
             await client.SendAsync("Browser.setWindowBounds", new { windowId = window, bounds = new { left = bounds.X, top = bounds.Y, width = bounds.Width, height = bounds.Height } });
         }
 
