@@ -5,7 +5,7 @@ set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
 export SITE=$(mktemp -d) PATH="$stubs/msi:$PATH"
 cp -r "$stubs/site/." "$SITE"
-cp "$stubs"/../002_setup/src/setup/bin/*/net48/SoulStar-Music-Setup.exe "$SITE/windows/" 2>/dev/null || true
+cp "$stubs"/../src/Setup/bin/*/net48/SoulStar-Music-Setup.exe "$SITE/windows/" 2>/dev/null || true
 grep -q ' player-site.example$' /etc/hosts || echo '127.0.0.1 player-site.example' >> /etc/hosts
 cert=~/.player-site.example
 [ -f "$cert.pem" ] || { openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=player-site.example \
