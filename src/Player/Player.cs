@@ -26,8 +26,7 @@ internal class Player : Form
         {
             using var client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(8);
-            var value = (await client.GetStringAsync(Home + "windows/version.txt")).Trim();
-            var available = Version.Parse(value);
+            var available = Version.Parse((await client.GetStringAsync(Home + "windows/version.txt")).Trim());
             if (available > Assembly.GetExecutingAssembly().GetName().Version)
             {
                 availableVersion = available;
