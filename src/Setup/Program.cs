@@ -75,8 +75,7 @@ class Setup : Form
         Controls.Add(picture);
         Controls.Add(new Label { Text = "VelraZo Music", Font = new Font("Georgia", 24F), ForeColor = Gold, Bounds = new Rectangle(375, 35, 410, 52) });
 
-        var label = new Label { Text = "Carpeta de instalación", Bounds = new Rectangle(378, 113, 390, 25) };
-        Controls.Add(label);
+        Controls.Add(new Label { Text = "Carpeta de instalación", Bounds = new Rectangle(378, 113, 390, 25) });
         folder.SetBounds(378, 144, 295, 30);
         folder.Text = InstallDir() ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "VelraZo Music");
@@ -159,7 +158,7 @@ class Setup : Form
             if (result != 0 && result != 3010) throw new IOException("Windows no pudo completar la instalación (" + result +
                 "). Comprueba los permisos de la carpeta y cierra VelraZo Music si está abierta.");
             string actual = InstallDir();
-            if (!string.Equals(target, (actual ?? "").TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
+            if (!string.Equals(target, (actual ?? "").TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase) ||
                 !File.Exists(Path.Combine(target, "VelraZoMusic.exe")))
                 throw new IOException("Windows conserva la instalación en " + actual + ". Para mover esta misma versión, desinstálala y vuelve a instalarla.");
             finished = true;
